@@ -563,7 +563,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreRepRecupEC.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepRecupEC.bat");
         }
 
         #endregion
@@ -646,7 +646,7 @@ namespace Comedec
             {
                 // The try block covers only the launch. A batch that starts and then fails does
                 // not change the "OK" already written.
-                Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreRepAcquittementRD.bat");
+                Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepAcquittementRD.bat");
             }
             // Si le fichier n'est pas creé on s'attrappe l'exception pour ecrire un fichier (KO)
             catch
@@ -749,7 +749,7 @@ namespace Comedec
                             // xmlns declaration.
                             XmlNode nod = configXMLPdfg.CreateNode(XmlNodeType.Element, "document", "http://xml.ants.interieur.gouv.fr/schema");
                             XmlElement elem = (XmlElement)nod;
-                            elem.SetAttribute("url", "file://localhost/" + @System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\pdfg-3.6.04\\pdfg.in\\" + NomFichierXML);
+                            elem.SetAttribute("url", "file://localhost/" + @System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/pdfg-3.6.04/pdfg.in/" + NomFichierXML);
                             elem.SetAttribute("crc", hash);
                             nodeSection.AppendChild(nod);
                             configXMLPdfg.Save(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "config//config_pdfg_generate_and_sign.xml");
@@ -772,7 +772,7 @@ namespace Comedec
             }
 
 
-              String[] filePaths = Directory.GetFiles(@System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\pdfg-3.6.04\\\\wso.out", "*.*", SearchOption.AllDirectories);
+              String[] filePaths = Directory.GetFiles(@System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//wso.out", "*.*", SearchOption.AllDirectories);
 
               // Only the part before the first dot is used to match outputs. For "acte.v2.xml"
               // that part is "acte", so every output whose name contains "acte" counts as this
@@ -886,7 +886,7 @@ namespace Comedec
             xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationEnvoieReponseEC.xml");
 
             //Execution du fichier batch
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreRepEnvoieReponseEC.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepEnvoieReponseEC.bat");
 
             //Création du fichier réponse de retour
             File.WriteAllText(RetourCheminFichier, "La fonction est terminée, veuillez consulter son status.");
@@ -969,7 +969,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreRepStatutReponseECListe.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepStatutReponseECListe.bat");
             //Fin code stable
         }
 
@@ -988,7 +988,7 @@ namespace Comedec
 
             var process = new System.Diagnostics.Process
             {
-                StartInfo = { FileName = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\Mfg-0.0.4\\mfg_generate_and_sign.bat" },
+                StartInfo = { FileName = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/Mfg-0.0.4/mfg_generate_and_sign.bat" },
                 EnableRaisingEvents = true
             };
 
@@ -1048,15 +1048,12 @@ namespace Comedec
                         // template path and the last child receives the request path. If documents
                         // has a single child, the request path overwrites the template path.
                         XmlElement elemTemplete = (XmlElement)nodeSection.FirstChild;
-                        // The string literal holds doubled backslashes, so the stored path
-                        // contains "\\" pairs, for example
-                        // "C:\\app\\\\Mfg-0.0.4\\\\mfg.in\\\\x.txt".
-                        elemTemplete.InnerText = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\Mfg-0.0.4\\\\mfg.in\\\\" + nomTemplate;
-                        elemTemplete.InnerXml = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\Mfg-0.0.4\\\\mfg.in\\\\" + nomTemplate;
+                        elemTemplete.InnerText = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//mfg.in//" + nomTemplate;
+                        elemTemplete.InnerXml = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//mfg.in//" + nomTemplate;
 
                         XmlElement elemDemande = (XmlElement)nodeSection.LastChild;
-                        elemDemande.InnerText = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\Mfg-0.0.4\\\\mfg.in\\\\" + NomFichierDemande;
-                        elemDemande.InnerXml = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\Mfg-0.0.4\\\\mfg.in\\\\" + NomFichierDemande;
+                        elemDemande.InnerText = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//mfg.in//" + NomFichierDemande;
+                        elemDemande.InnerXml = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//mfg.in//" + NomFichierDemande;
 
                         configXMLMfg.Save(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//" + "config//config_mfg_generate_and_sign.xml");
 
@@ -1080,7 +1077,7 @@ namespace Comedec
 
             // Every file under wso.out is either moved or deleted here, so wso.out is empty
             // afterwards.
-            string[] filePaths = Directory.GetFiles(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\\\Mfg-0.0.4\\\\wso.out", "*.*", SearchOption.AllDirectories);
+            string[] filePaths = Directory.GetFiles(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//wso.out", "*.*", SearchOption.AllDirectories);
 
 
             // As for the PDF, only the part of the Manifeste name before the first dot is matched
@@ -1097,8 +1094,8 @@ namespace Comedec
                     // File.Move throws IOException if the target already exists in
                     // ComedecLink-4.0.0/in. The Delete that follows finds no file, and File.Delete
                     // does not throw for a missing file.
-                    System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4\\\\wso.out//" + fileInfo.Name, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + fileInfo.Name);
-                    System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4\\\\wso.out//" + fileInfo.Name);
+                    System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//wso.out//" + fileInfo.Name, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + fileInfo.Name);
+                    System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//wso.out//" + fileInfo.Name);
                     // If several files match, the last one listed is recorded. If none match, the
                     // name stays empty and signatureManifest is written empty.
                     nameFileManifest = fileInfo.Name;
@@ -1194,7 +1191,7 @@ namespace Comedec
             xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemAutentificationDemandeVerifEC.xml");
 
             //Execution du fichier batch
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreDemDemandeVerifEC.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemDemandeVerifEC.bat");
             //Fin code stable
 
         }
@@ -1274,7 +1271,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreDemStatutECListe.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemStatutECListe.bat");
             //Fin code stable
 
         }
@@ -1360,7 +1357,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreDemRecupECListeStatut.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemRecupECListeStatut.bat");
             //Fin code stable
 
         }
@@ -1469,7 +1466,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreDemRecuperationReponseEC.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemRecuperationReponseEC.bat");
             //Fin code stable
         }
 
@@ -1552,7 +1549,7 @@ namespace Comedec
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"\ComedecLink-4.0.0\" + "OrdreDemAcquittementStatut.bat");
+            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemAcquittementStatut.bat");
 
             string ficherRetourBatch = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName + "/" + fichierSortie);
 

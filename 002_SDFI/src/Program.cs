@@ -146,7 +146,7 @@ namespace SDFI
             XmlDocument xmed = new XmlDocument();
             xmed.LoadXml(response);
             //Récupération du retour dans un fichier.
-            xmed.Save(CheminXmlRetour+"\\"+"RetourDepot.xml");
+            xmed.Save(CheminXmlRetour+"/"+"RetourDepot.xml");
         }
 
         /// <summary>
@@ -198,9 +198,8 @@ namespace SDFI
             // A non-XML reply makes LoadXml throw before anything is saved.
             XmlDocument xmed = new XmlDocument();
             xmed.LoadXml(response);
-            // These list operations join paths with "/", while the upload uses "\\". Windows
-            // accepts both. An empty CheminXmlRetour gives "/RetourListeDepot.xml", which is the
-            // root of the current drive.
+            // These list operations join paths with "/", as the upload does. An empty
+            // CheminXmlRetour gives "/RetourListeDepot.xml", which is the root of the current drive.
             xmed.Save((CheminXmlRetour ?? "")+"/"+"RetourListeDepot.xml");
         }
 
