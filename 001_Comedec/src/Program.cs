@@ -1551,14 +1551,11 @@ namespace Comedec
 
             Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemAcquittementStatut.bat");
 
-            string ficherRetourBatch = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName + "/" + fichierSortie);
+            string ficherRetourBatch = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/" + fichierSortie;
 
             // Si le fichier n'existe pas, il est créé puis on écrit le fichier correctement (ok)
             if (!System.IO.File.Exists(ficherRetourBatch))
             {
-                // File.Create returns an open FileStream that is not closed here. While the handle
-                // stays open, the StreamWriter on the next line may fail to open the same file.
-                System.IO.File.Create(ficherRetourBatch);
                 System.IO.StreamWriter file = new System.IO.StreamWriter(ficherRetourBatch);
                 file.WriteLine("OK");
                 file.Close();
