@@ -20,22 +20,24 @@ namespace Tests
             ["param"] = "p1", ["fichierEnveloppe"] = "enveloppe.xml", ["fichierDemande"] = "demande.xml",
             ["enveloppeReponse"] = "enveloppeReponse.xml", ["reponse"] = "reponse.pdf", ["signature"] = "reponse.sig",
             ["listeReference"] = "REF1;REF2", ["mode"] = "complet", ["preuveSignature"] = "preuve.xml",
+            ["enveloppeDemande"] = "enveloppe.xml", ["demande"] = "demande.xml",
+            ["signatureManifest"] = "demande_manifeste.sig", ["manifest"] = "demande_manifeste.txt",
         };
 
         static string Temporaire(string nom) => Path.Combine(Directory.CreateTempSubdirectory("sortie").FullName, nom);
 
         /// <summary>
         /// Lance la fonction avec toutes les clés, vérifie l'ordre enregistré (Id et paramètres) et
-        /// la trace du stand-in, et rend le dossier du programme.
+        /// la trace du stand-in, et rend le dossier du programme (copié ici, sauf s'il est donné).
         /// </summary>
-        static string Commander(string fonction, string modele, string parametres, string fichierSortie, string retour = "")
+        internal static string Commander(string fonction, string modele, string parametres, string fichierSortie, string retour = "", string dossier = null)
         {
-            string dossier = Outils.Copier("001_Comedec");
+            dossier ??= Outils.Copier("001_Comedec");
             var (code, _) = Outils.Lancer(dossier, "Comedec", "Fonction=" + fonction, "IdInstruction=42", "IdSysteme=7",
                 "Libelle=Actes du jour", "IdentifiantPfecd=1234", "Statut=TRAITE", "Param=p1",
                 "NomFichierEnveloppeDemande=enveloppe.xml", "NomFichierDemande=demande.xml",
                 "NomEnveloppeReponse=enveloppeReponse.xml", "NomReponsePDF=reponse.pdf", "Signature=reponse.sig",
-                "ListeIdentifiant=REF1;REF2", "mode=complet", "preuveSignature=preuve.xml",
+                "ListeIdentifiant=REF1;REF2", "mode=complet", "preuveSignature=preuve.xml", "Manifeste=demande_manifeste.txt",
                 "fichierSortie=" + fichierSortie, "RetourCheminFichier=" + retour);
             Assert.Equal(0, code);
             var attendu = new Dictionary<string, string>(Attendu) { ["fichierSortie"] = fichierSortie };
