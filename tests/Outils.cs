@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -38,6 +40,36 @@ namespace Tests
             string sortie = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000), exe + " ne s'est pas terminé");
             return (process.ExitCode, sortie);
+        }
+
+        /// <summary>Un service stand-in de stubs/, démarré sur un port libre de 127.0.0.1 ; Dispose l'arrête.</summary>
+        public sealed class Service : IDisposable
+        {
+            public readonly int Port;
+            readonly Process process;
+
+            public Service(string script, params string[] arguments)
+            {
+                var ecoute = new TcpListener(IPAddress.Loopback, 0);
+                ecoute.Start();
+                Port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
+                ecoute.Stop();
+                var info = new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Racine, "stubs", script), Port.ToString() } };
+                foreach (string argument in arguments)
+                    info.ArgumentList.Add(argument);
+                process = Process.Start(info);
+                for (int i = 0; ; i++)
+                {
+                    try { using var essai = new TcpClient(); essai.Connect(IPAddress.Loopback, Port); return; }
+                    catch (SocketException) when (i < 100) { Thread.Sleep(100); }
+                }
+            }
+
+            public void Dispose()
+            {
+                process.Kill();
+                process.Dispose();
+            }
         }
 
         /// <summary>Attend, trente secondes au plus, qu'un fichier existe.</summary>

@@ -22,6 +22,7 @@ namespace Comedec
             string tripletDemandeur = "";
             string tripletCommune = "";
             string tripletLibelle = "";
+            string urlCommunes = "";
             string ficherRetour = "";
             string fonction = "";
             int? IdInstruction = null;
@@ -85,6 +86,9 @@ namespace Comedec
                         break;
                     case "Libelle":
                         tripletLibelle = valeur[1];
+                        break;
+                    case "UrlCommunes":
+                        urlCommunes = valeur[1];
                         break;
                     case "IdentifiantPfecd":
                         identifiantPfecd = Convert.ToInt32(valeur[1]);
@@ -157,7 +161,7 @@ namespace Comedec
             {
                 case "RecuperationListeCommune":
 
-                    FonctionRecuperationListeCommune(tripletDemandeur, (int)idSysteme, tripletCodeInsee, tripletCommune, fichierSortie);
+                    FonctionRecuperationListeCommune(tripletDemandeur, (int)idSysteme, tripletCodeInsee, tripletCommune, fichierSortie, urlCommunes);
 
                     break;
 
@@ -263,11 +267,12 @@ namespace Comedec
         /// Sends one SOAP request for the subscribed-municipality query and saves the XML answer to
         /// ficherRetour. The caller's values are concatenated into the envelope as raw text, so any
         /// '&lt;' or '&amp;' in them must already be escaped, or the envelope becomes malformed.
+        /// The request goes to UrlCommunes, or to the public service when it is empty.
         /// </summary>
-        private static void FonctionRecuperationListeCommune(string Demandeur,int IdSysteme,string Departement, string Commune, string ficherRetour)
+        private static void FonctionRecuperationListeCommune(string Demandeur,int IdSysteme,string Departement, string Commune, string ficherRetour, string UrlCommunes)
         {
             //Première étape : déclarer l'objet HTTPWebRequest
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.etatcivil-communes.ants.gouv.fr/services/wscommunes");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UrlCommunes != "" ? UrlCommunes : "https://www.etatcivil-communes.ants.gouv.fr/services/wscommunes");
             //Deuxième étape : spécifier les différents paramètres de la requête (verbe HTTP via le paramètre Method, type de contenu via le paramètre ContentType, etc)
 
             request.Method = "POST";
