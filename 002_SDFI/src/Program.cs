@@ -84,7 +84,7 @@ namespace SDFI
                     break;
                 case "Telechargement":
                     //Action téléchargement
-                    TelechargementSDFI(LogSDFI, PassSDFI, UrlSDFI, IdentifiantFichier);
+                    TelechargementSDFI(LogSDFI, PassSDFI, UrlSDFI, IdentifiantFichier, CheminXmlRetour);
                     break;
                 case "JournalDepot":
                     //Action Journal de dépot
@@ -156,7 +156,8 @@ namespace SDFI
         /// <param name="PassSDFI">Variable Mot de passe SDFI</param>
         /// <param name="UrlSDFI">Variable URL SDFI</param>
         /// <param name="IdentifiantFichier">Variable identifiant du fichier à télécharger</param>
-        private static void TelechargementSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string IdentifiantFichier)
+        /// <param name="CheminXmlRetour">Variable chemin du dossier où le fichier est enregistré</param>
+        private static void TelechargementSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string IdentifiantFichier, string CheminXmlRetour)
         {
             //Spécification encoding de l'authenfication en ASCII
             HttpClient client = new HttpClient();
@@ -171,6 +172,8 @@ namespace SDFI
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("octet/stream"));
             //Execution de la requête
             HttpContent response = client.GetAsync("fichier/" + IdentifiantFichier + "").Result.Content;
+            //Enregistrement du fichier téléchargé
+            File.WriteAllBytes(CheminXmlRetour + "/" + IdentifiantFichier, response.ReadAsByteArrayAsync().Result);
         }
 
         /// <summary>
