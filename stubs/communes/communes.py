@@ -19,7 +19,7 @@ ICI = os.path.dirname(os.path.abspath(__file__))
 ET.register_namespace("soapenv", SOAP)
 
 with open(os.path.join(ICI, "communes.csv"), encoding="utf-8", newline="") as f:
-    ABONNEES = list(csv.DictReader(f, delimiter=";"))
+    ABONNEES = list(csv.DictReader((ligne for ligne in f if not ligne.startswith("#")), delimiter=";"))
 
 
 def enveloppe(contenu):
