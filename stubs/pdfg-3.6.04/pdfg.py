@@ -45,13 +45,14 @@ def main():
                 sys.exit("pdfg: crc mismatch: " + url)
         fichiers.append(chemin)
     pdf = pdf_vierge()
+    signature = hashlib.sha256(pdf).hexdigest()
     os.makedirs(os.path.join(ICI, "wso.out"), exist_ok=True)
     for chemin in fichiers:
         base = os.path.join(ICI, "wso.out", os.path.splitext(os.path.basename(chemin))[0])
         with open(base + ".pdf", "wb") as f:
             f.write(pdf)
         with open(base + ".sig", "w") as f:
-            f.write(hashlib.sha256(pdf).hexdigest())
+            f.write(signature)
 
 
 if __name__ == "__main__":

@@ -52,6 +52,9 @@ class Service(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(corps)
 
+    def erreur(self, statut, message):
+        self.repondre(statut, xml("erreur", ("code", statut), ("message", message)))
+
     def autorise(self):
         entete = self.headers.get("Authorization", "")
         try:
@@ -59,20 +62,20 @@ class Service(BaseHTTPRequestHandler):
         except ValueError:
             ok = False
         if not ok:
-            self.repondre(401, xml("erreur", ("code", 401), ("message", "authentification refusée")))
+            self.erreur(401, "authentification refusée")
         return ok
 
     def do_POST(self):
         if not self.autorise():
             return
         if not urlsplit(self.path).path.endswith("/fichiers"):
-            return self.repondre(404, xml("erreur", ("code", 404), ("message", "inconnu")))
+            return self.erreur(404, "inconnu")
         corps = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         entete = ("Content-Type: %s\r\n\r\n" % self.headers.get("Content-Type", "")).encode("latin-1")
         message = BytesParser(policy=HTTP).parsebytes(entete + corps)
         parties = [p for p in message.iter_parts() if p.get_param("name", header="content-disposition") == "filename"]
         if not parties or not parties[0].get_filename():
-            return self.repondre(400, xml("erreur", ("code", 400), ("message", "partie filename attendue")))
+            return self.erreur(400, "partie filename attendue")
         contenu = parties[0].get_payload(decode=True) or b""
         with VERROU:
             entree = {"identifiant": str(len(DEPOTS) + 1), "nom": parties[0].get_filename(),
@@ -89,19 +92,19 @@ class Service(BaseHTTPRequestHandler):
         if "/fichier/" in chemin:
             identifiant = chemin.rsplit("/fichier/", 1)[1]
             if identifiant not in FICHIERS:
-                return self.repondre(404, xml("erreur", ("code", 404), ("message", "fichier inconnu")))
+                return self.erreur(404, "fichier inconnu")
             entree, contenu = FICHIERS[identifiant]
             with VERROU:
                 RETRAITS.append(dict(entree, date=datetime.now().isoformat(timespec="seconds")))
             return self.repondre(200, contenu, "application/octet-stream")
         if not chemin.endswith("/fichiers"):
-            return self.repondre(404, xml("erreur", ("code", 404), ("message", "inconnu")))
+            return self.erreur(404, "inconnu")
         for sens, liste in (("depot", DEPOTS), ("retrait", RETRAITS)):
             if "sens=" + sens in requete:
                 return self.repondre(200, xml("fichiers", *(("fichier", fiche(e)) for e in liste), sens=sens))
         if "liste" in requete:
             return self.repondre(200, xml("fichiers", *(("fichier", fiche(e)) for e, _ in FICHIERS.values())))
-        self.repondre(400, xml("erreur", ("code", 400), ("message", "requête inconnue")))
+        self.erreur(400, "requête inconnue")
 
     def log_message(self, *args):
         pass
