@@ -19,6 +19,9 @@ namespace Tests
             File.WriteAllText(Path.Combine(source, "acte.xml"), "<acte numero=\"17\" />");
             File.WriteAllText(Path.Combine(pdfg, "wso.out", "ancien.tmp"), "reste d'un autre lot");
 
+            Assert.Equal(0, Outils.Lancer(dossier, "Comedec", "Fonction=GenererPdf", "DossierXML=" + source + "/", "NomFichierXML=acte.xml").Code);
+            // Un second lot du même acte remplace le premier.
+            File.WriteAllText(Path.Combine(source, "acte.xml"), "<acte numero=\"18\" />");
             var (code, _) = Outils.Lancer(dossier, "Comedec", "Fonction=GenererPdf", "DossierXML=" + source + "/", "NomFichierXML=acte.xml");
 
             Assert.Equal(0, code);

@@ -276,8 +276,8 @@ namespace Comedec
             //Deuxième étape : spécifier les différents paramètres de la requête (verbe HTTP via le paramètre Method, type de contenu via le paramètre ContentType, etc)
 
             request.Method = "POST";
-            request.ContentType = "application/json"; //ou application/x-www-form-urlencoded
-            request.MediaType = "application/json"; //ou application/x-www-form-urlencoded
+            request.ContentType = "text/xml; charset=utf-8"; //enveloppe SOAP 1.1
+            request.MediaType = "text/xml"; //enveloppe SOAP 1.1
 
 
             //Troisième étape: écrire dans le flux d'entrée les données à envoyer au serveur
@@ -289,8 +289,8 @@ namespace Comedec
             {
                 // A 4xx or 5xx status makes GetResponse throw WebException, so only successful
                 // responses reach the lines below. The catch blocks print the status or the
-                // failing method instead of a message.
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                // exception's message.
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 
                 if (response.StatusCode == HttpStatusCode.OK)
@@ -301,7 +301,7 @@ namespace Comedec
                 }
 
                 Stream receiveStream = response.GetResponseStream();
-                StreamReader readStream = new StreamReader(receiveStream);
+                using StreamReader readStream = new StreamReader(receiveStream);
                 var res = readStream.ReadToEnd();
                 XmlDocument doc = new XmlDocument();
                 // The response must be well-formed XML, or LoadXml throws XmlException and nothing
@@ -322,7 +322,7 @@ namespace Comedec
             catch (Exception e)
             {
                 Console.WriteLine(
-                    "\nThe following Exception was raised : {0}", e.TargetSite);
+                    "\nThe following Exception was raised : {0}", e.Message);
             }
         }       
 
@@ -640,11 +640,8 @@ namespace Comedec
             string ficherRetourBatch = fichierSortie;
 
 
-            // Si le fichier n'existe pas, il est créé puis on écrit le fichier correctement (ok)
-            if (!System.IO.File.Exists(ficherRetourBatch))
-            {
-                System.IO.File.WriteAllText(ficherRetourBatch, "OK");
-            }
+            // On écrit le fichier correctement (ok), en remplaçant le résultat d'un run précédent
+            System.IO.File.WriteAllText(ficherRetourBatch, "OK");
 
             //Execution du fichier batch 
             try
@@ -656,8 +653,7 @@ namespace Comedec
             // Si le fichier n'est pas creé on s'attrappe l'exception pour ecrire un fichier (KO)
             catch
             {
-                // A launch failure overwrites fichierSortie with "KO", whether or not "OK" was
-                // written just before.
+                // A launch failure overwrites the "OK" just written in fichierSortie with "KO".
                 System.IO.StreamWriter file = new System.IO.StreamWriter(ficherRetourBatch);
                 file.WriteLine("KO");
                 file.Close();
@@ -722,7 +718,7 @@ namespace Comedec
             fs.Close();
 
             //Copie du fichier d'entrée dans le dossier pdfg
-            System.IO.File.Copy(sourceDir, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "pdfg.in//" + NomFichierXML);
+            System.IO.File.Copy(sourceDir, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "pdfg.in//" + NomFichierXML, true);
 
             XmlDocument configXMLPdfg = new XmlDocument();
             configXMLPdfg.Load(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)+"//pdfg-3.6.04//"+"config//config_pdfg_generate_and_sign.xml");
@@ -767,13 +763,14 @@ namespace Comedec
             // Execution de la fonction de création du PDF,Check de la réussite et Delete du wso.out
             try
             {
-                 // An exception thrown while starting the batch is swallowed, and the wso.out
-                 // sorting still runs.
+                 // If the batch cannot be started, the error is printed and wso.out is left as it
+                 // is.
                  await RunGenerationPDFAsync();               
             }
-            catch
+            catch (Exception e)
             {
-
+                Console.WriteLine("\nThe following Exception was raised : {0}", e.Message);
+                return;
             }
 
 
@@ -793,10 +790,10 @@ namespace Comedec
                   // is empty after each run.
                   if (fileInfo.Name.Contains(name[0]) == true)
                   {
-                      // The copy does not overwrite, so a file of the same name left in
-                      // pdfg-3.6.04/in throws IOException.
-                      System.IO.File.Copy(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04/wso.out//" + fileInfo.Name, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "in//" + fileInfo.Name);
-                      System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04/wso.out//" + fileInfo.Name);
+                      // The copy overwrites a file of the same name left in pdfg-3.6.04/in by an
+                      // earlier run.
+                      System.IO.File.Copy(file, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "in//" + fileInfo.Name, true);
+                      System.IO.File.Delete(file);
                   }
                   else
                   {
@@ -1099,8 +1096,8 @@ namespace Comedec
                     // File.Move throws IOException if the target already exists in
                     // ComedecLink-4.0.0/in. The Delete that follows finds no file, and File.Delete
                     // does not throw for a missing file.
-                    System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//wso.out//" + fileInfo.Name, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + fileInfo.Name);
-                    System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4//wso.out//" + fileInfo.Name);
+                    System.IO.File.Move(file, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + fileInfo.Name);
+                    System.IO.File.Delete(file);
                     // If several files match, the last one listed is recorded. If none match, the
                     // name stays empty and signatureManifest is written empty.
                     nameFileManifest = fileInfo.Name;
@@ -1561,6 +1558,7 @@ namespace Comedec
             // Si le fichier n'existe pas, il est créé puis on écrit le fichier correctement (ok)
             if (!System.IO.File.Exists(ficherRetourBatch))
             {
+                System.IO.File.Create(ficherRetourBatch).Close();
                 System.IO.StreamWriter file = new System.IO.StreamWriter(ficherRetourBatch);
                 file.WriteLine("OK");
                 file.Close();

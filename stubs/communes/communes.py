@@ -3,9 +3,10 @@
 
 Usage: python3 communes.py PORT. Listens on 127.0.0.1:PORT and answers POST /services/wscommunes.
 The SOAP envelope's requete_commune_abonnee gives demandeur, identifiant_systeme, departement and
-commune (whatever the Content-Type says). The answer lists the subscribed communes of that
-departement, read from communes.csv beside this file, that match the commune asked by code or name
-(all of them when commune is empty), and says whether the commune asked is subscribed.
+commune. The answer lists the subscribed communes of that departement, read from communes.csv
+beside this file, that match the commune asked by code or name (all of them when commune is
+empty), and says whether the commune asked is subscribed.
+As a SOAP 1.1 service, it takes only a text/xml body: other Content-Types get a SOAP Fault, 415.
 No departement: a SOAP Fault with status 500.
 """
 import csv
@@ -60,11 +61,16 @@ class Service(BaseHTTPRequestHandler):
             self.send_error(404)
             return
         try:
-            corps = ET.fromstring(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+            corps = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+            if self.headers.get_content_type() != "text/xml":
+                raise ValueError("text/xml attendu")
+            corps = ET.fromstring(corps)
             requete = next(e for e in corps.iter() if e.tag.endswith("requete_commune_abonnee"))
             statut, contenu = reponse(requete)
         except (ET.ParseError, StopIteration):
             statut, contenu = 500, faute("requete_commune_abonnee attendue")
+        except ValueError as e:
+            statut, contenu = 415, faute(str(e))
         self.send_response(statut)
         self.send_header("Content-Type", "text/xml; charset=utf-8")
         self.send_header("Content-Length", str(len(contenu)))
