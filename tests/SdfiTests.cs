@@ -77,6 +77,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Telechargement_d_un_identifiant_inconnu_n_ecrit_rien()
+        {
+            using var service = Demarrer();
+            string retour = Directory.CreateTempSubdirectory("retour").FullName;
+
+            var (code, _) = Outils.Lancer(Outils.Copier("002_SDFI"), "SDFI", "Fonction=Telechargement", "LogSDFI=agent", "PassSDFI=secret",
+                "UrlSDFI=http://127.0.0.1:" + service.Port + "/sdfi/", "CheminXmlRetour=" + retour, "IdentifiantFichier=inconnu");
+
+            Assert.NotEqual(0, code);
+            Assert.Empty(Directory.GetFiles(retour));
+        }
+
+        [Fact]
         public void JournalRetrait_liste_le_retrait()
         {
             using var service = Demarrer();

@@ -119,12 +119,11 @@ namespace SDFI
             string readText = File.ReadAllText(filepath);
             //Spécification encodage du fichier UTF-8
             byte[] dataBytes = Encoding.UTF8.GetBytes(readText);
-            //Spécification encoding de l'authenfication en ASCII
+            //Spécification encoding de l'authenfication en UTF-8
             HttpClient client = new HttpClient();
             // The credentials are sent as "login:password" in Base64. For "a:b" the header is
-            // "Basic YTpi". ASCII turns any non-ASCII character into "?", so accented logins or
-            // passwords reach the server altered.
-            var byteArray = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
+            // "Basic YTpi". Accented logins or passwords are encoded in UTF-8.
+            var byteArray = Encoding.UTF8.GetBytes(LogSDFI + ":" + PassSDFI);
             //Construction du Basic Auth.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
             //Spécification de l'URL de l'applciation
@@ -159,19 +158,19 @@ namespace SDFI
         /// <param name="CheminXmlRetour">Variable chemin du dossier où le fichier est enregistré</param>
         private static void TelechargementSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string IdentifiantFichier, string CheminXmlRetour)
         {
-            //Spécification encoding de l'authenfication en ASCII
+            //Spécification encoding de l'authenfication en UTF-8
             HttpClient client = new HttpClient();
             // Same credential encoding as the upload. Here the Accept header asks for
-            // "octet/stream" instead of XML.
-            var byteArray = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
+            // "application/octet-stream" instead of XML.
+            var byteArray = Encoding.UTF8.GetBytes(LogSDFI + ":" + PassSDFI);
             //Construction du Basic Auth.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
             //Spécification de l'URL de l'applciation
             client.BaseAddress = new Uri(UrlSDFI);
             //Spécification du type de rendu et de retour
-            client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("octet/stream"));
+            client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/octet-stream"));
             //Execution de la requête
-            HttpContent response = client.GetAsync("fichier/" + IdentifiantFichier + "").Result.Content;
+            HttpContent response = client.GetAsync("fichier/" + IdentifiantFichier + "").Result.EnsureSuccessStatusCode().Content;
             //Enregistrement du fichier téléchargé
             File.WriteAllBytes(CheminXmlRetour + "/" + IdentifiantFichier, response.ReadAsByteArrayAsync().Result);
         }
@@ -185,11 +184,11 @@ namespace SDFI
         /// <param name="CheminXmlRetour">Variable chemin du fichier de retour</param>
         private static void ListeDepotSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string CheminXmlRetour)
         {
-            //Spécification encoding de l'authenfication en ASCII
+            //Spécification encoding de l'authenfication en UTF-8
             HttpClient client = new HttpClient();
             // Same credential encoding as the upload. The query "sens=depot" selects the deposit
             // list.
-            var byteArray = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
+            var byteArray = Encoding.UTF8.GetBytes(LogSDFI + ":" + PassSDFI);
             //Construction du Basic Auth.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
             //Spécification de l'URL de l'applciation
@@ -215,11 +214,11 @@ namespace SDFI
         /// <param name="CheminXmlRetour">Variable chemin du fichier de retour</param>
         private static void ListeRetraitSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string CheminXmlRetour)
         {
-            //Spécification encoding de l'authenfication en ASCII
+            //Spécification encoding de l'authenfication en UTF-8
             HttpClient client = new HttpClient();
             // Same credential encoding as the upload. The query "sens=retrait" selects the
             // withdrawal list.
-            var byteArray = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
+            var byteArray = Encoding.UTF8.GetBytes(LogSDFI + ":" + PassSDFI);
             //Construction du Basic Auth.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
             //Spécification de l'URL de l'applciation
@@ -243,11 +242,11 @@ namespace SDFI
         /// <param name="CheminXmlRetour">Variable chemin du fichier de retour</param>
         private static void ListeFichierSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string CheminXmlRetour)
         {
-            //Spécification encoding de l'authenfication en ASCII
+            //Spécification encoding de l'authenfication en UTF-8
             HttpClient client = new HttpClient();
             // Same credential encoding as the upload. The query "liste&version=2" asks for the
             // file list.
-            var byteArray = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
+            var byteArray = Encoding.UTF8.GetBytes(LogSDFI + ":" + PassSDFI);
             //Construction du Basic Auth.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
             //Spécification de l'URL de l'applciation

@@ -58,7 +58,7 @@ class Service(BaseHTTPRequestHandler):
     def autorise(self):
         entete = self.headers.get("Authorization", "")
         try:
-            ok = entete.startswith("Basic ") and base64.b64decode(entete[6:]).decode("latin-1") == IDENTITE
+            ok = entete.startswith("Basic ") and base64.b64decode(entete[6:]).decode("utf-8") == IDENTITE
         except ValueError:
             ok = False
         if not ok:
