@@ -12,12 +12,19 @@ namespace Tests
 
         static Outils.Service Demarrer() => new Outils.Service("sdfi/sdfi.py", "agent", "secret");
 
-        /// <summary>Lance SDFI sur le stand-in et rend le dossier CheminXmlRetour.</summary>
-        static string Lancer(Outils.Service service, params string[] lignes)
+        /// <summary>Lance SDFI sur le stand-in et rend son code de sortie et le dossier CheminXmlRetour.</summary>
+        static (int Code, string Retour) Executer(Outils.Service service, params string[] lignes)
         {
             string retour = Directory.CreateTempSubdirectory("retour").FullName;
             var (code, _) = Outils.Lancer(Outils.Copier("002_SDFI"), "SDFI", ["LogSDFI=agent", "PassSDFI=secret",
                 "UrlSDFI=http://127.0.0.1:" + service.Port + "/sdfi/", "CheminXmlRetour=" + retour, .. lignes]);
+            return (code, retour);
+        }
+
+        /// <summary>Comme Executer, pour une exécution qui doit réussir ; rend le dossier CheminXmlRetour.</summary>
+        static string Lancer(Outils.Service service, params string[] lignes)
+        {
+            var (code, retour) = Executer(service, lignes);
             Assert.Equal(0, code);
             return retour;
         }
@@ -80,10 +87,8 @@ namespace Tests
         public void Telechargement_d_un_identifiant_inconnu_n_ecrit_rien()
         {
             using var service = Demarrer();
-            string retour = Directory.CreateTempSubdirectory("retour").FullName;
 
-            var (code, _) = Outils.Lancer(Outils.Copier("002_SDFI"), "SDFI", "Fonction=Telechargement", "LogSDFI=agent", "PassSDFI=secret",
-                "UrlSDFI=http://127.0.0.1:" + service.Port + "/sdfi/", "CheminXmlRetour=" + retour, "IdentifiantFichier=inconnu");
+            var (code, retour) = Executer(service, "Fonction=Telechargement", "IdentifiantFichier=inconnu");
 
             Assert.NotEqual(0, code);
             Assert.Empty(Directory.GetFiles(retour));
