@@ -249,7 +249,7 @@ namespace Comedec
         /// and ContentType are set, because headers cannot change once the body stream is open.
         /// Disposing the writer closes the request stream, which GetResponse requires.
         /// </summary>
-        private static void InsertSoapEnvelopeIntoWebRequest1(string xml, HttpWebRequest webRequest)
+        private static void InsertSoapEnvelopeIntoWebRequest(string xml, HttpWebRequest webRequest)
         {
             using (var streamWriter = new StreamWriter(webRequest.GetRequestStream()))
             {
@@ -281,7 +281,7 @@ namespace Comedec
 
 
             //Troisième étape: écrire dans le flux d'entrée les données à envoyer au serveur
-            InsertSoapEnvelopeIntoWebRequest1("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:com=\"http://communes.ws.pfr.comedec.atos.net/\"><soapenv:Header/><soapenv:Body><com:requete_commune_abonnee><demandeur>" + Demandeur + "</demandeur><identifiant_systeme>"+ IdSysteme + "</identifiant_systeme><departement>" + Departement + "</departement><commune>" + Commune + "</commune></com:requete_commune_abonnee></soapenv:Body></soapenv:Envelope>", request);
+            InsertSoapEnvelopeIntoWebRequest("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:com=\"http://communes.ws.pfr.comedec.atos.net/\"><soapenv:Header/><soapenv:Body><com:requete_commune_abonnee><demandeur>" + Demandeur + "</demandeur><identifiant_systeme>"+ IdSysteme + "</identifiant_systeme><departement>" + Departement + "</departement><commune>" + Commune + "</commune></com:requete_commune_abonnee></soapenv:Body></soapenv:Envelope>", request);
 
 
 
@@ -307,7 +307,7 @@ namespace Comedec
                 // The response must be well-formed XML, or LoadXml throws XmlException and nothing
                 // is saved. Round-tripping through XmlDocument means the saved file is
                 // re-serialised rather than a byte copy of the response.
-                doc.LoadXml(res.ToString());
+                doc.LoadXml(res);
                 doc.Save(ficherRetour);
                 response.Close();
 
@@ -750,7 +750,7 @@ namespace Comedec
                             // xmlns declaration.
                             XmlNode nod = configXMLPdfg.CreateNode(XmlNodeType.Element, "document", "http://xml.ants.interieur.gouv.fr/schema");
                             XmlElement elem = (XmlElement)nod;
-                            elem.SetAttribute("url", "file://localhost/" + @System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/pdfg-3.6.04/pdfg.in/" + NomFichierXML);
+                            elem.SetAttribute("url", "file://localhost/" + System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/pdfg-3.6.04/pdfg.in/" + NomFichierXML);
                             elem.SetAttribute("crc", hash);
                             nodeSection.AppendChild(nod);
                             configXMLPdfg.Save(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "config//config_pdfg_generate_and_sign.xml");
@@ -774,7 +774,7 @@ namespace Comedec
             }
 
 
-              String[] filePaths = Directory.GetFiles(@System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//wso.out", "*.*", SearchOption.AllDirectories);
+              String[] filePaths = Directory.GetFiles(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//wso.out", "*.*", SearchOption.AllDirectories);
 
               // Only the part before the first dot is used to match outputs. For "acte.v2.xml"
               // that part is "acte", so every output whose name contains "acte" counts as this
@@ -1112,7 +1112,7 @@ namespace Comedec
             // The manifest is moved only when it is not already in ComedecLink-4.0.0/in. A rerun
             // therefore reuses the earlier copy instead of throwing, but the source must exist on
             // the first run.
-            if (!System.IO.File.Exists(@System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Path))
+            if (!System.IO.File.Exists(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Path))
             {
                 System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Path, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Path);
                 System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Path);
