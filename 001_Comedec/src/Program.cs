@@ -43,7 +43,7 @@ namespace Comedec
             string TypeTemplate = "";
             string DossierXML = "";
             string NomFichierXML = "";
-            string Manisfeste = "";
+            string Manifeste = "";
 
             //statut
             string listeIdentifiant = "";
@@ -133,7 +133,7 @@ namespace Comedec
                         listeIdentifiant = valeur[1];
                         break;
                     case "Manifeste":
-                        Manisfeste = valeur[1];
+                        Manifeste = valeur[1];
                         break;
                     case "SignatureManifeste":
                         break;
@@ -210,12 +210,12 @@ namespace Comedec
                 case "CreerManifeste":
 
                     // The call is not awaited, because the target is async void.
-                    FonctionCreerManisfeste(TypeTemplate, fichierDemande);
+                    FonctionCreerManifeste(TypeTemplate, fichierDemande);
                     break;
 
                 case "DemandeVerificationEC":
 
-                    FonctionDemandeVerificationEC((int)IdInstruction, (int)idSysteme, tripletLibelle, Manisfeste, fichierEnveloppe, fichierDemande, fichierSortie);
+                    FonctionDemandeVerificationEC((int)IdInstruction, (int)idSysteme, tripletLibelle, Manifeste, fichierEnveloppe, fichierDemande, fichierSortie);
                     break;
 
                 case "StatutECListe":
@@ -978,7 +978,7 @@ namespace Comedec
 
         #endregion
 
-        #region Traitement des FonctionCreerManisfeste
+        #region Traitement des FonctionCreerManifeste
 
         /// <summary>
         /// Runs the manifest generate-and-sign batch and returns a task that completes when the
@@ -1010,7 +1010,7 @@ namespace Comedec
         /// Points the manifest config at a template chosen by TypeTemplate and at the request file,
         /// then runs the batch.
         /// </summary>
-        private async static void FonctionCreerManisfeste(string TypeTemplate, string NomFichierDemande)
+        private async static void FonctionCreerManifeste(string TypeTemplate, string NomFichierDemande)
         {
             //Choix type de template
             string nomTemplate = "";
@@ -1074,7 +1074,7 @@ namespace Comedec
         /// Moves the signed manifest from Mfg's wso.out and the manifest itself from mfg.output
         /// into ComedecLink-4.0.0/in, then fills and launches the verification order.
         /// </summary>
-        private static void FonctionDemandeVerificationEC(int IdInstruction,int IdSysteme,string Libelle, string Manisfeste,string NomFichierEnveloppeDemande,string NomFichierDemande,string fichierSortie)
+        private static void FonctionDemandeVerificationEC(int IdInstruction,int IdSysteme,string Libelle, string Manifeste,string NomFichierEnveloppeDemande,string NomFichierDemande,string fichierSortie)
         {
 
             // Every file under wso.out is either moved or deleted here, so wso.out is empty
@@ -1084,7 +1084,7 @@ namespace Comedec
 
             // As for the PDF, only the part of the Manifeste name before the first dot is matched
             // against file names.
-            string[] name = Manisfeste.Split(new char[] { '.' });
+            string[] name = Manifeste.Split(new char[] { '.' });
             string nameFileManifest = "";
 
             foreach (String file in filePaths)
@@ -1108,14 +1108,13 @@ namespace Comedec
                 }
             }
 
-            string Path = Manisfeste;
             // The manifest is moved only when it is not already in ComedecLink-4.0.0/in. A rerun
             // therefore reuses the earlier copy instead of throwing, but the source must exist on
             // the first run.
-            if (!System.IO.File.Exists(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Path))
+            if (!System.IO.File.Exists(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Manifeste))
             {
-                System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Path, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Path);
-                System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Path);
+                System.IO.File.Move(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Manifeste, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//ComedecLink-4.0.0//" + "in//" + Manifeste);
+                System.IO.File.Delete(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//Mfg-0.0.4/mfg.output//" + Manifeste);
             }
 
             //Début code stable Fonction
@@ -1179,8 +1178,8 @@ namespace Comedec
                             XmlNode lastNode = nodemethode.LastChild;
                             // The manifest parameter gets the bare file name. The batch resolves
                             // it against its own in folder, where the file was moved above.
-                            lastNode.InnerText = Path;
-                            lastNode.InnerXml = Path;
+                            lastNode.InnerText = Manifeste;
+                            lastNode.InnerXml = Manifeste;
                             break;
                         }
                     }
