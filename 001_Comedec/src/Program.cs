@@ -343,11 +343,11 @@ namespace Comedec
             // Paths are built from the executable's directory, not the working directory, so the
             // tool can be started from anywhere. Windows accepts the mixed '/' and '//' separators
             // used below.
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
             // The template must exist and be well-formed, or Load throws before anything is
             // changed.
-            xmlDocument.Load(assemblyFile + "/ComedecLink-4.0.0/" +  "/in//RepAuthentificationRecupECListe.xml");
+            xmlDocument.Load(dossierExecutable + "/ComedecLink-4.0.0/" +  "/in//RepAuthentificationRecupECListe.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             // The query is relative to the document, so Orders must be the root element in the
@@ -403,10 +403,10 @@ namespace Comedec
 
                 //Fin section traitement boucle pour récuperer les valeurs d'un noeud
 
-                xmlDocument.Save(assemblyFile + "/ComedecLink-4.0.0/" + "in/RepAuthentificationRecupECListe.xml");
+                xmlDocument.Save(dossierExecutable + "/ComedecLink-4.0.0/" + "in/RepAuthentificationRecupECListe.xml");
 
                 //Execution du fichier batch
-                Process.Start(assemblyFile + "/ComedecLink-4.0.0/" + "OrdreRepRecupECListe.bat");
+                Process.Start(dossierExecutable + "/ComedecLink-4.0.0/" + "OrdreRepRecupECListe.bat");
                 //Fin code stable
             }
 
@@ -426,8 +426,8 @@ namespace Comedec
             //Début code stable
             var xmlDocument = new XmlDocument();
 
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            xmlDocument.Load(assemblyFile + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupECListeStatut.xml");
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            xmlDocument.Load(dossierExecutable + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupECListeStatut.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -487,10 +487,10 @@ namespace Comedec
             //Fin section traitement boucle pour récuperer les valeurs d'un noeud
 
             //Enregistrement du fichier XML
-            xmlDocument.Save(assemblyFile + "/ComedecLink-4.0.0/" + "in/RepAuthentificationRecupECListeStatut.xml");
+            xmlDocument.Save(dossierExecutable + "/ComedecLink-4.0.0/" + "in/RepAuthentificationRecupECListeStatut.xml");
 
             //Execution du fichier batch
-            Process.Start(assemblyFile + "/ComedecLink-4.0.0/" + "OrdreRepRecupECListeStatut.bat");
+            Process.Start(dossierExecutable + "/ComedecLink-4.0.0/" + "OrdreRepRecupECListeStatut.bat");
             //Fin code stable
         }
         #endregion
@@ -504,9 +504,9 @@ namespace Comedec
         {
             //Début code stable
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupEC.xml");
+            xmlDocument.Load(dossierExecutable + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupEC.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -564,11 +564,11 @@ namespace Comedec
             //Fin section traitement boucle pour récuperer les valeurs d'un noeud
 
             //Enregistrement du fichier XML
-            xmlDocument.Save(assemblyFile + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupEC.xml");
+            xmlDocument.Save(dossierExecutable + "/ComedecLink-4.0.0/" + "/in//RepAuthentificationRecupEC.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepRecupEC.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreRepRecupEC.bat");
         }
 
         #endregion
@@ -584,9 +584,9 @@ namespace Comedec
             //Début code stable
             var xmlDocument = new XmlDocument();
 
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "/ComedecLink-4.0.0/" +  "/in//RepAuthentificationAcquittementRD.xml");
+            xmlDocument.Load(dossierExecutable + "/ComedecLink-4.0.0/" +  "/in//RepAuthentificationAcquittementRD.xml");
 
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
@@ -634,7 +634,7 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationAcquittementRD.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationAcquittementRD.xml");
 
             // Création d'un fichier temporaire pour assurer la réussite d'au cas où le fichier batch échoue
             string ficherRetourBatch = fichierSortie;
@@ -648,7 +648,7 @@ namespace Comedec
             {
                 // The try block covers only the launch. A batch that starts and then fails does
                 // not change the "OK" already written.
-                Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepAcquittementRD.bat");
+                Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreRepAcquittementRD.bat");
             }
             // Si le fichier n'est pas creé on s'attrappe l'exception pour ecrire un fichier (KO)
             catch
@@ -814,9 +814,9 @@ namespace Comedec
         private static void FonctionEnvoieReponseEC(int IdInstruction, int IdSysteme, string libelle, int identifiantPfecd, string EnveloppeReponse, string reponsePDF, string signature,string RetourCheminFichier)
         {
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationEnvoieReponseEC.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationEnvoieReponseEC.xml");
 
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
@@ -885,10 +885,10 @@ namespace Comedec
             //Fin section traitement boucle pour récuperer les valeurs d'un noeud
 
             //Enregistrement du fichier XML
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationEnvoieReponseEC.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationEnvoieReponseEC.xml");
 
             //Execution du fichier batch
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepEnvoieReponseEC.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreRepEnvoieReponseEC.bat");
 
             //Création du fichier réponse de retour
             File.WriteAllText(RetourCheminFichier, "La fonction est terminée, veuillez consulter son status.");
@@ -909,9 +909,9 @@ namespace Comedec
 
             //Début code stable
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationStatutReponseECListe.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationStatutReponseECListe.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -967,11 +967,11 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//RepAuthentificationStatutReponseECListe.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationStatutReponseECListe.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreRepStatutReponseECListe.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreRepStatutReponseECListe.bat");
             //Fin code stable
         }
 
@@ -1119,9 +1119,9 @@ namespace Comedec
 
             //Début code stable Fonction
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemAutentificationDemandeVerifEC.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemAutentificationDemandeVerifEC.xml");
 
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
@@ -1189,10 +1189,10 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemAutentificationDemandeVerifEC.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemAutentificationDemandeVerifEC.xml");
 
             //Execution du fichier batch
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemDemandeVerifEC.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreDemDemandeVerifEC.bat");
             //Fin code stable
 
         }
@@ -1209,9 +1209,9 @@ namespace Comedec
         {
             //Début code stable
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemStatutECListe.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemStatutECListe.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -1268,11 +1268,11 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemStatutECListe.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemStatutECListe.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemStatutECListe.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreDemStatutECListe.bat");
             //Fin code stable
 
         }
@@ -1290,9 +1290,9 @@ namespace Comedec
             //Début code stable
             var xmlDocument = new XmlDocument();
 
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemRecuperationECListeStatut.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemRecuperationECListeStatut.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -1354,11 +1354,11 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemRecuperationECListeStatut.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemRecuperationECListeStatut.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemRecupECListeStatut.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreDemRecupECListeStatut.bat");
             //Fin code stable
 
         }
@@ -1375,9 +1375,9 @@ namespace Comedec
         {
             //Début code stable
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemRecuperationReponseEC.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemRecuperationReponseEC.xml");
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("as", "http://xml.ants.interieur.gouv.fr/schema");
             var idEditor = xmlDocument.SelectSingleNode("as:Orders/as:Id", nsmgr);
@@ -1463,11 +1463,11 @@ namespace Comedec
 
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemRecuperationReponseEC.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemRecuperationReponseEC.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemRecuperationReponseEC.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreDemRecuperationReponseEC.bat");
             //Fin code stable
         }
 
@@ -1483,9 +1483,9 @@ namespace Comedec
         {
             //Début code stable
             var xmlDocument = new XmlDocument();
-            string assemblyFile = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string dossierExecutable = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-            xmlDocument.Load(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemAcquittementStatut.xml");
+            xmlDocument.Load(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemAcquittementStatut.xml");
 
 
             var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
@@ -1546,11 +1546,11 @@ namespace Comedec
             //Fin section traitement boucle pour récuperer les valeurs d'un noeud
             //Enregistrement du fichier XML
 
-            xmlDocument.Save(assemblyFile + "//ComedecLink-4.0.0//" + "in//DemAcquittementStatut.xml");
+            xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//DemAcquittementStatut.xml");
 
             //Execution du fichier batch
 
-            Process.Start(assemblyFile + @"/ComedecLink-4.0.0/" + "OrdreDemAcquittementStatut.bat");
+            Process.Start(dossierExecutable + @"/ComedecLink-4.0.0/" + "OrdreDemAcquittementStatut.bat");
 
             string ficherRetourBatch = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/" + fichierSortie;
 
