@@ -636,12 +636,9 @@ namespace Comedec
 
             xmlDocument.Save(dossierExecutable + "//ComedecLink-4.0.0//" + "in//RepAuthentificationAcquittementRD.xml");
 
-            // Création d'un fichier temporaire pour assurer la réussite d'au cas où le fichier batch échoue
-            string ficherRetourBatch = fichierSortie;
-
 
             // On écrit le fichier correctement (ok), en remplaçant le résultat d'un run précédent
-            System.IO.File.WriteAllText(ficherRetourBatch, "OK");
+            System.IO.File.WriteAllText(fichierSortie, "OK");
 
             //Execution du fichier batch 
             try
@@ -654,7 +651,7 @@ namespace Comedec
             catch
             {
                 // A launch failure overwrites the "OK" just written in fichierSortie with "KO".
-                System.IO.StreamWriter file = new System.IO.StreamWriter(ficherRetourBatch);
+                System.IO.StreamWriter file = new System.IO.StreamWriter(fichierSortie);
                 file.WriteLine("KO");
                 file.Close();
             }
@@ -706,7 +703,7 @@ namespace Comedec
         private async static Task FonctionCreationPdfSignature(string NomFichierXML,string DossierXML)
         {
 
-            string sourceDir = DossierXML + NomFichierXML;
+            string cheminFichierXML = DossierXML + NomFichierXML;
 
             System.IO.FileStream fs = System.IO.File.OpenRead(DossierXML + NomFichierXML);
 
@@ -718,7 +715,7 @@ namespace Comedec
             fs.Close();
 
             //Copie du fichier d'entrée dans le dossier pdfg
-            System.IO.File.Copy(sourceDir, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "pdfg.in//" + NomFichierXML, true);
+            System.IO.File.Copy(cheminFichierXML, System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "//pdfg-3.6.04//" + "pdfg.in//" + NomFichierXML, true);
 
             XmlDocument configXMLPdfg = new XmlDocument();
             configXMLPdfg.Load(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)+"//pdfg-3.6.04//"+"config//config_pdfg_generate_and_sign.xml");
