@@ -20,7 +20,7 @@ namespace SDFI
         private static void Main(string[] args)
         {
             //Variable pour stocker les paramètres du fichier de conf.
-            string[] args2;
+            string[] cleValeur;
             //Variable pour stocker les élements de conf.
             string LogSDFI = "";
             // Every setting starts empty. A key missing from the file leaves its value as the
@@ -29,7 +29,7 @@ namespace SDFI
             string UrlSDFI = "";
             string NomFichierExport = "";
             string CheminFichierAExport = "";
-            string Function = "";
+            string Fonction = "";
             string CheminXmlRetour = "";
             string IdentifiantFichier = "";
 
@@ -38,43 +38,41 @@ namespace SDFI
             foreach (var line in File.ReadAllLines(args[0]))
             {
                 //Séparation des arguments en "Clést/Valeur"
-                args2 = line.Split(new[] { '=' }, 2);
+                cleValeur = line.Split(new[] { '=' }, 2);
                 //Alimentation des variables par les éléments du fichier de conf
-                switch (args2[0])
+                switch (cleValeur[0])
                 {
                     // Keys match exactly and are case-sensitive. Unknown keys are ignored. If a
                     // key appears twice, the last one wins. A value may itself contain "=",
                     // because only the first "=" splits the line.
                     case "LogSDFI":
-                        LogSDFI = args2[1];
+                        LogSDFI = cleValeur[1];
                         break;
                     case "PassSDFI":
-                        PassSDFI = args2[1];
+                        PassSDFI = cleValeur[1];
                         break;
                     case "UrlSDFI":
-                        UrlSDFI = args2[1];
+                        UrlSDFI = cleValeur[1];
                         break;
                     case "CheminFichierAExport":
-                        CheminFichierAExport = args2[1];
+                        CheminFichierAExport = cleValeur[1];
                         break;
-                    // The settings key is the French "Fonction", even though the variable is named
-                    // Function.
                     case "Fonction":
-                        Function = args2[1];
+                        Fonction = cleValeur[1];
                         break;
                     case "NomFichierExport":
-                        NomFichierExport = args2[1];
+                        NomFichierExport = cleValeur[1];
                         break;
                     case "CheminXmlRetour":
-                        CheminXmlRetour = args2[1];
+                        CheminXmlRetour = cleValeur[1];
                         break;
                     case "IdentifiantFichier":
-                        IdentifiantFichier = args2[1];
+                        IdentifiantFichier = cleValeur[1];
                         break;
                 }
             }
             //Vérification de l'opération à réaliser
-            switch (Function)
+            switch (Fonction)
             {
                 // If "Fonction" is missing or has an unknown value, no case matches and the
                 // program ends without any request or message.
@@ -113,10 +111,9 @@ namespace SDFI
         private static void DepotSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string NomFichierExport, string CheminFichierAExport, string CheminXmlRetour)
         {
             //Elements de dépot
-            string filepath = CheminFichierAExport ?? "";
             // The file is decoded as text and then re-encoded as UTF-8 without a byte order mark.
             // A UTF-16 source file is therefore sent as UTF-8, not byte for byte.
-            string readText = File.ReadAllText(filepath);
+            string readText = File.ReadAllText(CheminFichierAExport);
             //Spécification encodage du fichier UTF-8
             byte[] dataBytes = Encoding.UTF8.GetBytes(readText);
             //Spécification encoding de l'authenfication en UTF-8
@@ -170,7 +167,7 @@ namespace SDFI
             //Spécification du type de rendu et de retour
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/octet-stream"));
             //Execution de la requête
-            HttpContent response = client.GetAsync("fichier/" + IdentifiantFichier + "").Result.EnsureSuccessStatusCode().Content;
+            HttpContent response = client.GetAsync("fichier/" + IdentifiantFichier).Result.EnsureSuccessStatusCode().Content;
             //Enregistrement du fichier téléchargé
             File.WriteAllBytes(CheminXmlRetour + "/" + IdentifiantFichier, response.ReadAsByteArrayAsync().Result);
         }
